@@ -320,11 +320,13 @@ internal static class Base64Url
             if (expectedLength <= destination.Length)
             {
                 // A lone trailing char cannot hold a whole byte. charsConsumed points at that last
-                // char, so everything before it is reported as acceptable.
+                // char, and the whole quartets before it are decoded and written.
                 if (source.Length % 4 == 1)
                 {
-                    bytesWritten = 0;
                     charsConsumed = checked(source.Length - 1);
+                    byte[] head = DecodeCore(source.Slice(0, charsConsumed));
+                    ((ReadOnlySpan<byte>)head).CopyTo(destination);
+                    bytesWritten = head.Length;
                     return OperationStatus.InvalidData;
                 }
                 byte[] decoded = DecodeCore(source);

@@ -149,7 +149,7 @@ public class Base64UrlTests
     [InlineData("YT9iPmNk", 6, false, OperationStatus.Done, 8, 6)]
     [InlineData("YT+iPmM", 5, true, OperationStatus.InvalidData, 2, 0)]
     [InlineData("YT9iPmM", 5, false, OperationStatus.NeedMoreData, 4, 3)]
-    [InlineData("YT9iP", 8, true, OperationStatus.InvalidData, 4, 0)]
+    [InlineData("YT9iP", 8, true, OperationStatus.InvalidData, 4, 3)]
     [InlineData("YT9iPmM", 4, true, OperationStatus.DestinationTooSmall, 4, 3)]
     [InlineData("YT9iPmNk", 5, false, OperationStatus.DestinationTooSmall, 4, 3)]
     public void DecodesBlockWise(string text, int destinationLength, bool isFinalBlock, OperationStatus status, int consumed, int written)
