@@ -135,7 +135,7 @@ internal static class Base64Url
     {
         string encoded = EncodeToString(source);
         byte[] result = new byte[encoded.Length];
-        for (int i = 0; i < encoded.Length; i = checked(i + 1))
+        for (int i = 0; i < encoded.Length; i++)
         {
             // Base64 output is ASCII only, so each char fits in a byte. The checked cast would
             // throw if it did not.
@@ -273,7 +273,7 @@ internal static class Base64Url
             return OperationStatus.Done;
         }
         // Validate
-        for (int i = 0; i < source.Length; i = checked(i + 1))
+        for (int i = 0; i < source.Length; i++)
         {
             if (!IsValidBase64UrlChar(source[i]))
             {
@@ -436,7 +436,7 @@ internal static class Base64Url
             decodedLength = 0;
             return false;
         }
-        for (int i = 0; i < base64UrlText.Length; i = checked(i + 1))
+        for (int i = 0; i < base64UrlText.Length; i++)
         {
             if (!IsValidBase64UrlChar(base64UrlText[i]))
             {
@@ -466,7 +466,7 @@ internal static class Base64Url
             decodedLength = 0;
             return false;
         }
-        for (int i = 0; i < utf8Base64UrlText.Length; i = checked(i + 1))
+        for (int i = 0; i < utf8Base64UrlText.Length; i++)
         {
             if (!IsValidBase64UrlByte(utf8Base64UrlText[i]))
             {
@@ -485,10 +485,10 @@ internal static class Base64Url
         // string is scanned.
         while (end > 0 && base64[end - 1] == '=')
         {
-            end = checked(end - 1);
+            end--;
         }
         char[] chars = new char[end];
-        for (int i = 0; i < end; i = checked(i + 1))
+        for (int i = 0; i < end; i++)
         {
             // Standard '+' and '/' are swapped for the URL-safe '-' and '_'. DecodeCore reverses
             // this mapping.
@@ -509,7 +509,7 @@ internal static class Base64Url
         // need three '='.
         int padded = checked(source.Length + (4 - source.Length % 4) % 4);
         char[] chars = new char[padded];
-        for (int i = 0; i < source.Length; i = checked(i + 1))
+        for (int i = 0; i < source.Length; i++)
         {
             chars[i] = source[i] switch
             {
@@ -518,9 +518,9 @@ internal static class Base64Url
                 _ => source[i],
             };
         }
-        for (int i2 = source.Length; i2 < padded; i2 = checked(i2 + 1))
+        for (int i = source.Length; i < padded; i++)
         {
-            chars[i2] = '=';
+            chars[i] = '=';
         }
         return Convert.FromBase64String(new string(chars));
     }
@@ -531,7 +531,7 @@ internal static class Base64Url
         {
             throw new FormatException("The input is not a valid Base64Url string.");
         }
-        for (int i = 0; i < source.Length; i = checked(i + 1))
+        for (int i = 0; i < source.Length; i++)
         {
             if (!IsValidBase64UrlChar(source[i]))
             {
@@ -560,7 +560,7 @@ internal static class Base64Url
 
     private static void WriteStringToBytes(string source, Span<byte> destination)
     {
-        for (int i = 0; i < source.Length; i = checked(i + 1))
+        for (int i = 0; i < source.Length; i++)
         {
             // The destination must already hold source.Length bytes. Otherwise the indexer throws
             // part way through the write.
@@ -571,7 +571,7 @@ internal static class Base64Url
     private static char[] BytesToChars(ReadOnlySpan<byte> source)
     {
         char[] chars = new char[source.Length];
-        for (int i = 0; i < source.Length; i = checked(i + 1))
+        for (int i = 0; i < source.Length; i++)
         {
             // Each byte is widened to a char as is. Any non-ASCII byte becomes a char outside the
             // alphabet and fails validation.
