@@ -259,7 +259,7 @@ internal static class Base64Url
         {
             throw new ArgumentException("Destination is too small.", nameof(destination));
         }
-        ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+        decoded.CopyTo(destination);
         return decoded.Length;
     }
 
@@ -297,7 +297,7 @@ internal static class Base64Url
             if (charsConsumed > 0)
             {
                 byte[] decoded = DecodeCore(source.Slice(0, charsConsumed));
-                ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+                decoded.CopyTo(destination);
                 bytesWritten = decoded.Length;
             }
             else
@@ -325,12 +325,12 @@ internal static class Base64Url
                 {
                     charsConsumed = checked(source.Length - 1);
                     byte[] head = DecodeCore(source.Slice(0, charsConsumed));
-                    ((ReadOnlySpan<byte>)head).CopyTo(destination);
+                    head.CopyTo(destination);
                     bytesWritten = head.Length;
                     return OperationStatus.InvalidData;
                 }
                 byte[] decoded = DecodeCore(source);
-                ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+                decoded.CopyTo(destination);
                 bytesWritten = decoded.Length;
                 charsConsumed = source.Length;
                 return OperationStatus.Done;
@@ -340,7 +340,7 @@ internal static class Base64Url
             if (charsConsumed > 0)
             {
                 byte[] decoded = DecodeCore(source.Slice(0, charsConsumed));
-                ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+                decoded.CopyTo(destination);
                 bytesWritten = decoded.Length;
             }
             else
@@ -367,7 +367,7 @@ internal static class Base64Url
             bytesWritten = 0;
             return false;
         }
-        ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+        decoded.CopyTo(destination);
         bytesWritten = decoded.Length;
         return true;
     }
@@ -388,7 +388,7 @@ internal static class Base64Url
         {
             throw new ArgumentException("Destination is too small.", nameof(destination));
         }
-        ((ReadOnlySpan<byte>)decoded).CopyTo(destination);
+        decoded.CopyTo(destination);
         return decoded.Length;
     }
 
@@ -412,7 +412,7 @@ internal static class Base64Url
         // Decoded output is never longer than about 3/4 of the input, so it fits in the same
         // buffer. Bytes past the returned length keep their old content.
         byte[] decoded = DecodeFromChars(BytesToChars(buffer));
-        ((ReadOnlySpan<byte>)decoded).CopyTo(buffer);
+        decoded.CopyTo(buffer);
         return decoded.Length;
     }
 
