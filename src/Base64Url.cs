@@ -396,10 +396,7 @@ internal static class Base64Url
     {
         // BytesToChars maps one byte to one char, so the char count consumed equals the byte count
         // consumed.
-        char[] chars = BytesToChars(source);
-        OperationStatus result = DecodeFromChars(chars, destination, out var charsConsumed, out bytesWritten, isFinalBlock);
-        bytesConsumed = charsConsumed;
-        return result;
+        return DecodeFromChars(BytesToChars(source), destination, out bytesConsumed, out bytesWritten, isFinalBlock);
     }
 
     public static bool TryDecodeFromUtf8(ReadOnlySpan<byte> source, Span<byte> destination, out int bytesWritten)
@@ -418,8 +415,7 @@ internal static class Base64Url
 
     public static bool IsValid(ReadOnlySpan<char> base64UrlText)
     {
-        int decodedLength;
-        return IsValid(base64UrlText, out decodedLength);
+        return IsValid(base64UrlText, out _);
     }
 
     public static bool IsValid(ReadOnlySpan<char> base64UrlText, out int decodedLength)
@@ -450,8 +446,7 @@ internal static class Base64Url
 
     public static bool IsValid(ReadOnlySpan<byte> utf8Base64UrlText)
     {
-        int decodedLength;
-        return IsValid(utf8Base64UrlText, out decodedLength);
+        return IsValid(utf8Base64UrlText, out _);
     }
 
     public static bool IsValid(ReadOnlySpan<byte> utf8Base64UrlText, out int decodedLength)
