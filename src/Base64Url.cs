@@ -265,14 +265,12 @@ internal static class Base64Url
 
     public static OperationStatus DecodeFromChars(ReadOnlySpan<char> source, Span<byte> destination, out int charsConsumed, out int bytesWritten, bool isFinalBlock = true)
     {
-        // Empty
         if (source.IsEmpty)
         {
             bytesWritten = 0;
             charsConsumed = 0;
             return OperationStatus.Done;
         }
-        // Validate
         for (int i = 0; i < source.Length; i++)
         {
             if (!IsValidBase64UrlChar(source[i]))
@@ -286,10 +284,10 @@ internal static class Base64Url
         int leftover = source.Length % 4;
         if (!isFinalBlock)
         {
-            int maxGroupsSourceCanProcess = checked(numCompleteQuartet * 3);
+            int maxBytesFromSource = checked(numCompleteQuartet * 3);
             // Decoding takes only whole quartets, each giving 3 bytes. If the destination cannot
             // hold all of them, take as many as fit in destination.Length / 3.
-            int maxGroupsDestCanProcess = ((maxGroupsSourceCanProcess <= destination.Length) ? numCompleteQuartet : (destination.Length / 3));
+            int maxGroupsDestCanProcess = maxBytesFromSource <= destination.Length ? numCompleteQuartet : destination.Length / 3;
             int groupsToProcess = Math.Min(numCompleteQuartet, maxGroupsDestCanProcess);
             // Any partial quartet stays unconsumed, so the caller can resend it together with the
             // following data.
